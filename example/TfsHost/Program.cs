@@ -30,7 +30,7 @@ namespace TfsHost
             WorkItemType task = new WorkItemType("Task", CompletedWork);
             new WorkItem(store, 13, task).Save(SaveFlags.MergeAll);
             WorkItem workItem = new WorkItem(store, 14, task);
-            workItem.Fields[CompletedWork].Value = 5;
+            workItem.Fields[CompletedWork].Value = 5.5;
             workItem.Save(SaveFlags.MergeAll);
             new WorkItem(store, 15, new WorkItemType("Bug", "System.Title")).Save(SaveFlags.MergeAll);
             PrintWorkItems(store, "Before");

@@ -132,7 +132,7 @@ namespace TFS.VersionControl.TfsSpentTimePolicy
 				//if it already has completed time, add to it
 				if(workItem.Fields["Microsoft.VSTS.Scheduling.CompletedWork"].Value != null)
 				{
-					int timeSpentAlready = Convert.ToInt32(workItem.Fields["Microsoft.VSTS.Scheduling.CompletedWork"].Value);
+					double timeSpentAlready = Convert.ToDouble(workItem.Fields["Microsoft.VSTS.Scheduling.CompletedWork"].Value);
 					workItem.Fields["Microsoft.VSTS.Scheduling.CompletedWork"].Value = timeSpentAlready + spentTimeToAdd;
 				}
 				else

@@ -35,7 +35,7 @@ namespace TfsSpentTimePolicy.Tests
             WorkItemType task = new WorkItemType("Task", CompletedWork);
             new WorkItem(store, 13, task).Save(SaveFlags.MergeAll);
             WorkItem workItem = new WorkItem(store, 14, task);
-            workItem.Fields[CompletedWork].Value = 5;
+            workItem.Fields[CompletedWork].Value = 5.5;
             workItem.Save(SaveFlags.MergeAll);
             new WorkItem(store, 15, new WorkItemType("Bug")).Save(SaveFlags.MergeAll);
 
@@ -146,7 +146,7 @@ namespace TfsSpentTimePolicy.Tests
             // Assert
             Assert.AreEqual(EventNotificationStatus.ActionPermitted, status);
             Assert.AreEqual(2, CompletedWorkOf(13));
-            Assert.AreEqual(7, CompletedWorkOf(14));
+            Assert.AreEqual(7.5, CompletedWorkOf(14));
             StringAssert.Contains(log.ToString(), "[Information 2012] A comment contained spent time information, but the Work Item Type \"Bug\"");
         }
 
@@ -159,7 +159,7 @@ namespace TfsSpentTimePolicy.Tests
             // Assert
             Assert.AreEqual(EventNotificationStatus.ActionPermitted, status);
             Assert.AreEqual(3, CompletedWorkOf(13));
-            Assert.AreEqual(6, CompletedWorkOf(14));
+            Assert.AreEqual(6.5, CompletedWorkOf(14));
         }
 
         #endregion
