@@ -14,7 +14,7 @@ namespace TFS.VersionControl.TfsSpentTimePolicy
 
 		public Type[] SubscribedTypes()
 		{
-			return new Type[2]
+			return new Type[]
 			{
 				typeof(CheckinNotification),
 				typeof(PushNotification)
@@ -24,7 +24,7 @@ namespace TFS.VersionControl.TfsSpentTimePolicy
 		public EventNotificationStatus ProcessEvent(IVssRequestContext requestContext, NotificationType notificationType, object notificationEventArgs, out int statusCode, out string statusMessage, out ExceptionPropertyCollection properties)
 		{
 			statusCode = 0;
-			properties = (ExceptionPropertyCollection)null;
+			properties = null;
 			statusMessage = string.Empty;
 
 			//wrap the complete method contents in a try-catch.
